@@ -470,6 +470,33 @@ namespace CrystalAngles
             return go;
         }
 
+        /// <summary>
+        /// Bounds, in root's own local space, of every mesh on root and under it, inactive ones
+        /// included since the prefabs sit under an inactive holder; false when there is none.
+        /// </summary>
+        static bool LocalMeshBounds(Transform root, out Bounds bounds)
+        {
+            bounds = default(Bounds);
+            bool found = false;
+            foreach (var filter in root.GetComponentsInChildren<MeshFilter>(true))
+            {
+                if (filter.sharedMesh == null) continue;
+                Bounds mesh = filter.sharedMesh.bounds;
+                // Each corner goes through world space into root's space, so any turn or shift
+                // between the mesh and root is kept.
+                for (int i = 0; i < 8; i++)
+                {
+                    var corner = new Vector3((i & 1) == 0 ? mesh.min.x : mesh.max.x,
+                                             (i & 2) == 0 ? mesh.min.y : mesh.max.y,
+                                             (i & 4) == 0 ? mesh.min.z : mesh.max.z);
+                    Vector3 point = root.InverseTransformPoint(filter.transform.TransformPoint(corner));
+                    if (found) bounds.Encapsulate(point);
+                    else { bounds = new Bounds(point, Vector3.zero); found = true; }
+                }
+            }
+            return found;
+        }
+
         static void CopyFields(Piece from, Piece to)
         {
             // Walks Piece and its base types up to, but not including, MonoBehaviour, and copies
