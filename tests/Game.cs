@@ -76,7 +76,7 @@ namespace CrystalAngles.Tests
     public abstract class SceneTest : IDisposable
     {
         protected readonly Player Player = new GameObject("Player").AddComponent<Player>();
-        readonly List<GameObject> _plants = new List<GameObject>();
+        readonly List<GameObject> _scene = new List<GameObject>();
 
         protected List<GameObject> Place(PieceTable table, string name, Vector3 at, Quaternion turn)
         {
@@ -85,17 +85,18 @@ namespace CrystalAngles.Tests
             return Player.m_placed.Skip(before).ToList();
         }
 
-        protected Plant PlantAt(Vector3 at)
+        protected GameObject Track(GameObject go, Vector3 at)
         {
-            var go = new GameObject("Plant");
             go.transform.position = at;
-            _plants.Add(go);
-            return go.AddComponent<Plant>();
+            _scene.Add(go);
+            return go;
         }
+
+        protected Plant PlantAt(Vector3 at) => Track(new GameObject("Plant"), at).AddComponent<Plant>();
 
         public void Dispose()
         {
-            foreach (var go in Player.m_placed.Concat(_plants)) UnityEngine.Object.Destroy(go);
+            foreach (var go in Player.m_placed.Concat(_scene)) UnityEngine.Object.Destroy(go);
             UnityEngine.Object.Destroy(Player.gameObject);
         }
     }

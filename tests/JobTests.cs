@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -68,12 +69,15 @@ namespace CrystalAngles.Tests
 
             var points = SnapPoints(roof);
             var own = points.Where(p => p.name == "_snappoint").ToList();
-            // Each copy stands the overlap away from the end point it was copied from.
-            IEnumerable<double> Shifts(string run) => points.Where(p => p.name == "_snappoint_" + run)
-                .Select(c => (double)own.Min(o => (c.localPosition - o.localPosition).magnitude));
-            Assert.Equal(4, own.Count);
-            Assert.Equal(new[] { 0.132, 0.132, 0.132, 0.132 }, Shifts("5x2").Select(d => Math.Round(d, 3)));
-            Assert.Equal(new[] { 0.382, 0.382, 0.382, 0.382 }, Shifts("3x1").Select(d => Math.Round(d, 3)));
+            // Each copy lies on the pane between the two ends on its side, the overlap away from one.
+            IEnumerable<string> Between(string run) => points.Where(p => p.name == "_snappoint_" + run).Select(c =>
+            {
+                var d = own.Select(o => (c.localPosition - o.localPosition).magnitude).OrderBy(x => x).ToList();
+                return d[0].ToString("0.000", CultureInfo.InvariantCulture) + "+" + d[1].ToString("0.000", CultureInfo.InvariantCulture);
+            }).Distinct();
+            Assert.Equal(12, points.Count);
+            Assert.Equal(new[] { "0.132+0.868" }, Between("5x2"));
+            Assert.Equal(new[] { "0.382+0.618" }, Between("3x1"));
         }
 
         [Fact]

@@ -83,5 +83,16 @@ namespace CrystalAngles.Tests
             Assert.Equal("wood_wall(Clone)", wood.name);
             Near(at, wood.transform.position);
         }
+
+        [Fact]
+        public void Greenhouse_plant_under_a_beam_grows_when_only_crystal_lies_above_around_it()
+        {
+            Place(Start(), "crystalangles_roof26_5x2", new Vector3(0f, 3f, 0f), Quaternion.identity);
+            var beam = Track(new GameObject("beam") { layer = LayerMask.NameToLayer("piece") }, new Vector3(0f, 2f, 0f));
+            beam.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+            CrystalAnglesPlugin.Greenhouse.Value = true;
+            try { Assert.True(PlantAt(Vector3.zero).CanGrow()); }
+            finally { CrystalAnglesPlugin.Greenhouse.Value = false; }
+        }
     }
 }
