@@ -107,7 +107,7 @@ namespace CrystalAngles {
             // All outlines go down before any white cells, so a later glyph's outline cannot cover
             // an earlier glyph's white.
             for (int pass = 0; pass < 2; pass++) for (int li = 0; li < text.Length; li++) {
-                int ch = text[li] == '/' ? 10 : text[li] - '0';
+                int ch = text[li] == '/' ? 10 : text[li] >= '0' && text[li] <= '9' ? text[li] - '0' : -1;
                 // Characters other than digits and '/' leave a blank slot.
                 if (ch < 0 || ch > 10) continue;
                 for (int r = 0; r < 5; r++) for (int cc = 0; cc < 3; cc++) {
