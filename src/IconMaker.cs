@@ -109,7 +109,7 @@ namespace CrystalAngles {
             for (int pass = 0; pass < 2; pass++) for (int li = 0; li < text.Length; li++) {
                 int ch = text[li] == '/' ? 10 : text[li] >= '0' && text[li] <= '9' ? text[li] - '0' : -1;
                 // Characters other than digits and '/' leave a blank slot.
-                if (ch < 0 || ch > 10) continue;
+                if (ch < 0) continue;
                 for (int r = 0; r < 5; r++) for (int cc = 0; cc < 3; cc++) {
                     if ((Digits[ch][r] & (1 << (2 - cc))) == 0) continue;
                     // Bitmap row 0 is the top, so it maps to the highest y.
