@@ -256,7 +256,7 @@ namespace CrystalAngles
             pane.transform.localRotation = localRot;
             pane.transform.localPosition = basePos;
 
-            var panes_ = new List<GameObject> { pane };
+            var paneObjects = new List<GameObject> { pane };
             var panePos = new List<Vector3> { basePos };
             string groupSentence = string.Empty;
 
@@ -289,18 +289,18 @@ namespace CrystalAngles
                     extra.name = "model" + i;
                     extra.transform.localRotation = localRot;
                     extra.transform.localPosition = basePos + up * (pitch * i);
-                    panes_.Add(extra);
+                    paneObjects.Add(extra);
                     panePos.Add(extra.transform.localPosition);
                 }
 
                 // Moves every pane back by half the run so the group is centred on the root; with
                 // 5 panes the offsets 0 to 4 pitch become −2 to +2 pitch.
                 Vector3 centre = up * (pitch * (panes - 1) * 0.5f);
-                for (int i = 0; i < panes_.Count; i++)
+                for (int i = 0; i < paneObjects.Count; i++)
                 {
-                    panes_[i].transform.localPosition -= centre;
+                    paneObjects[i].transform.localPosition -= centre;
                     // panePos is kept in step because the Mapping stores these final offsets.
-                    panePos[i] = panes_[i].transform.localPosition;
+                    panePos[i] = paneObjects[i].transform.localPosition;
                 }
 
                 groupSentence = Word(panes, true) + " crystal panes in one go, sized to cover " + Word(beams, false)
@@ -389,10 +389,10 @@ namespace CrystalAngles
             // Snap points move up to the piece's root; a group keeps only the
             // low end of its first pane and the high end of its last.
             var parts = new List<GameObject>();
-            for (int i = 0; i < panes_.Count; i++)
+            for (int i = 0; i < paneObjects.Count; i++)
             {
                 var points = new List<Transform>();
-                foreach (Transform child in panes_[i].transform)
+                foreach (Transform child in paneObjects[i].transform)
                     if (child.CompareTag("snappoint")) points.Add(child);
 
                 // A plain piece keeps every snap point, helper copies included.
@@ -408,7 +408,7 @@ namespace CrystalAngles
                     bool isHigh = Mathf.Abs(point.localPosition.y - high) < 0.05f;
                     // In a group only the outer ends stay; DestroyImmediate removes the others now
                     // rather than at the end of the frame.
-                    if ((i == 0 && isLow) || (i == panes_.Count - 1 && isHigh)) parts.Add(point.gameObject);
+                    if ((i == 0 && isLow) || (i == paneObjects.Count - 1 && isHigh)) parts.Add(point.gameObject);
                     else UnityEngine.Object.DestroyImmediate(point.gameObject);
                 }
             }
