@@ -316,12 +316,12 @@ namespace CrystalAngles
             // copies of the end snap points.
             if (!group && snapSets != null && snapSets.Count > 0)
             {
-                var joinTargets = new List<Transform>();
+                var snapPoints = new List<Transform>();
                 foreach (Transform child in pane.transform)
-                    if (child.CompareTag("snappoint")) joinTargets.Add(child);
+                    if (child.CompareTag("snappoint")) snapPoints.Add(child);
 
                 float yMin = float.MaxValue, yMax = float.MinValue;
-                foreach (var point in joinTargets)
+                foreach (var point in snapPoints)
                 {
                     yMin = Mathf.Min(yMin, point.localPosition.y);
                     yMax = Mathf.Max(yMax, point.localPosition.y);
@@ -347,7 +347,7 @@ namespace CrystalAngles
                         continue;
                     }
 
-                    foreach (var point in joinTargets)
+                    foreach (var point in snapPoints)
                     {
                         float along = point.localPosition.y;
                         // Only points within 5 cm of either end are copied; a low-end copy moves
