@@ -382,7 +382,7 @@ namespace CrystalAngles
                     var last = built[built.Count - 1];
                     built.RemoveAt(built.Count - 1);
                     // Example: "Extra snap points fit 5 panes over two beams, or 3 over one."
-                    snapSentence = " Extra snap points fit " + string.Join(", ", built.ToArray()) + ", or " + last + ".";
+                    snapSentence = " Extra snap points fit " + string.Join(", ", built) + ", or " + last + ".";
                 }
             }
 

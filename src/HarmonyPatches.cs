@@ -48,9 +48,9 @@ namespace CrystalAngles
             // Both masks are computed on first use; the sight mask also includes terrain and small
             // objects.
             if (_mask == 0)
-                _mask = LayerMask.GetMask(new[] { "Default", "static_solid", "piece" });
+                _mask = LayerMask.GetMask("Default", "static_solid", "piece");
             if (_sightMask == 0)
-                _sightMask = LayerMask.GetMask(new[] { "Default", "static_solid", "Default_small", "piece", "terrain" });
+                _sightMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
 
             Vector3 origin = __instance.transform.position;
 
@@ -65,8 +65,7 @@ namespace CrystalAngles
                 Vector3 probe = under + Around[i] * Reach;
 
                 // Blocked on the way back to the plant: this probe doesn't decide.
-                bool throughGlass;
-                if (Obstructed(probe, eye, __instance, out throughGlass)) continue;
+                if (Obstructed(probe, eye, __instance, out bool throughGlass)) continue;
 
                 int above = AboveKind(probe);
                 if (above == AboveCrystal || (above == AboveSky && throughGlass)) { __result = false; return false; }
