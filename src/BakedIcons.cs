@@ -3,7 +3,7 @@ using System.Reflection;
 using UnityEngine;
 
 namespace CrystalAngles {
-    /// Status icons shipped as raw 64x64 RGBA files embedded in the DLL.
+    /// Piece icons shipped as raw 64x64 RGBA files embedded in the DLL.
     internal static class BakedIcons {
         private const int Size = 64;
 

@@ -95,8 +95,7 @@ namespace CrystalAngles
             return anyCrystal ? AboveCrystal : AboveSky;
         }
 
-        // Whether anything other than crystal walls or plants lies between the two
-        // points; throughGlass tells whether a crystal wall was crossed.
+        // Layers that Obstructed checks along the line from a probe back to the plant.
         static int _sightMask;
 
         /// <summary>

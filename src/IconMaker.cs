@@ -1,7 +1,7 @@
 using UnityEngine;
 
 namespace CrystalAngles {
-    /// Draws a status icon: the crystal prism tilted by the given slope, a floor line and
+    /// Draws a piece icon: the crystal prism tilted by the given slope, a floor line and
     /// an arc marking that angle, and optional digit labels (top-left and bottom-right).
     internal static class IconMaker {
         private static readonly Color Outline = new Color(0.06f, 0.10f, 0.16f, 1f);
